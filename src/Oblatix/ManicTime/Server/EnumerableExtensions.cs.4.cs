@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Oblatix.ManicTime.Server
+{
+  public static class EnumerableExtensions
+  {
+    /// <summary>
+    /// Null counts as empty, so callers need no separate null check.
+    /// </summary>
+    public static bool IsNullOrEmpty<T>([NotNullWhen(false)] this IList<T> collection) => collection == null || collection.Count == 0;
+  }
+}
