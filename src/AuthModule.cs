@@ -2,7 +2,6 @@ using Autofac;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
-using Oblatix.ManicTime.Server.SystemTimelines;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 
@@ -22,11 +21,11 @@ internal class LicenseSettingsUpdater(
 {
     public async Task ApplyLicenseAsync(LicenseSpec request, CancellationToken cancellationToken = default)
     {
-        // Only non-Licensed kinds are resolved against the license info source; a Licensed kind
-        // skips the lookup and goes straight to building the key.
-        if (request.Kind != SystemTimelineType.Licensed)
+        // An unlicensed marker carries no name or value, so the lookup is skipped and it goes
+        // straight to building the key; every other kind is resolved against the license info source.
+        if (request.Kind != LicenseType.None)
         {
-            var licenseDetails = licenseInfoSource.Resolve(request.Name, request.Value);
+            var licenseDetails = licenseInfoSource.GetLicenseInfo(request.Name, request.Value);
             if (licenseDetails == null)
             {
                 throw new InvalidOperationException(

@@ -10,7 +10,7 @@ internal partial class LicenseKeyProvider : LicenseProvider
 {
     private readonly ILogger _logger;
 
-    private const string KeyAlphabet = "23456789ABCDEFGHJKLMNPQRSTUVWXYZ";
+    internal const string KeyAlphabet = "23456789ABCDEFGHJKLMNPQRSTUVWXYZ";
 
     private static byte[] sKey;
     private static byte[] sIv;

@@ -43,7 +43,7 @@ internal class LicenseService
         }
 
         // Only a name and value that pass validation become licence information.
-        var licenseDetails = _licenseInfoSource.Validate(license.Name, license.Value);
+        var licenseDetails = _licenseInfoSource.GetLicenseInfo(license.Name, license.Value);
         if (licenseDetails == null)
         {
             return null;

@@ -1,0 +1,8 @@
+/// <summary>
+/// How encrypted licence bytes are written as text.
+/// </summary>
+internal enum LicenseCipherOptions
+{
+    Base64,
+    Hex
+}

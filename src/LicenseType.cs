@@ -1,0 +1,5 @@
+internal enum LicenseType
+{
+    None,
+    UsualLicense
+}

@@ -1,0 +1,10 @@
+namespace Oblatix.ManicTime.Shared.Helpers;
+
+public static class StringExtensions
+{
+    public static string ToCamelCase(this string text) =>
+        string.IsNullOrEmpty(text) ? text : char.ToLowerInvariant(text[0]) + text[1..];
+
+    public static string ToPascalCase(this string text) =>
+        string.IsNullOrEmpty(text) ? text : char.ToUpperInvariant(text[0]) + text[1..];
+}
