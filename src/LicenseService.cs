@@ -1,7 +1,7 @@
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Shared.AppSettings;
 
-internal class LicenseService
+internal partial class LicenseService
 {
     private readonly GlobalAppSettings _globalAppSettings;
     private readonly ILicenseInfoSource _licenseInfoSource;

@@ -15,7 +15,7 @@ public partial class UserService
             // directory queries from this loop never overlap.
             foreach (var user in users)
             {
-                await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+                await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
             }
         }
     }

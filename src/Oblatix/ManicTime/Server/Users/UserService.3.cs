@@ -1,12 +1,9 @@
 using Autofac;
-using Oblatix.ManicTime.Generate;
 using Oblatix.ManicTime.Server.Plugins;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Resources;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.Util;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using System;
@@ -53,7 +50,7 @@ public partial class UserService : IUserService
         var globalSettings = _globalAppSettings.GetSnapshot();
         var authenticationType = globalSettings.AuthenticationType();
 
-        var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+        var isUserCountBelowLicenseLimit = await AllowCreatingNewUsers(cancellationToken).ConfigureAwait(false);
 
         var isAllowed = new UsersAllowedOperationsBuilder(
             new UserAllowedOperationsBuilder(
@@ -63,30 +60,6 @@ public partial class UserService : IUserService
         ).GetAllowedOperations(user).Contains(serverUserOperation);
 
         return isAllowed;
-    }
-
-    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-    {
-        using var trace = Profiler.Task("UserService.CreateUserAsync");
-
-        var mtUser = (ManicTimeUser)manicTimeUser;
-        if (string.IsNullOrEmpty(mtUser.LockSecret) || string.IsNullOrEmpty(mtUser.Username) || !mtUser.ValidateEmail())
-        {
-            throw new ArgumentException("CreateUser arguments are invalid or missing.");
-        }
-
-        var newUserPasswordHash = TripleDesCipher.EncryptText(mtUser.LockSecret);
-        var isLicenceValid = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
-
-        var newUser = ServerUser.CreateNew("ManicTime", mtUser.UserKey, mtUser.Username,
-                mtUser.DisplayName, null, null, null,
-                newUserPasswordHash, 1);
-        if (!isLicenceValid)
-        {
-            newUser = newUser.Archive();
-        }
-
-        return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<ServerUser?> RemoveUserAsync(ServerUser serverUser, CancellationToken cancellationToken)

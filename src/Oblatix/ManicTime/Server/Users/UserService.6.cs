@@ -6,11 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Core;
-using Oblatix.ManicTime.Shared.Core.IO;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Server;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -20,7 +17,7 @@ namespace Oblatix.ManicTime.Server.Users
     {
         public async Task<bool> AllowCreatingNewUsers(CancellationToken cancellationToken)
         {
-            var license = _licenseReader.GetLicense();
+            var license = _licenseReader.Resolve();
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
             return users.Length < (license?.NoUsers ?? 1);
         }

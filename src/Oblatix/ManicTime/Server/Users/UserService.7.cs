@@ -4,11 +4,7 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.AppSettings;
-using Oblatix.ManicTime.Server.Certificates;
-using Oblatix.ManicTime.Server.Encryption;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Security.Native;
-using Oblatix.ManicTime.Server.ServerLog;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
@@ -19,7 +15,7 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task RemoveAllUserReferences(ServerUser user, CancellationToken cancellationToken)
+    public async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
     {
         using var p = Profiler.Task("UserService.RemoveAllUserReferences");
         // The calls in this block run under a context for the user being removed, with no
@@ -30,7 +26,7 @@ public partial class UserService : IUserService
                    settingsScopes: SettingsScopesFactory.Create(user.UserId)
                )))
         {
-            await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+            await RemoveUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
             await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);
             await _leaveService.DeleteAllForUserAsync(user.UserId, cancellationToken);
@@ -65,7 +61,7 @@ public partial class UserService : IUserService
                 await _teamDatabase.SaveAsync(team.RemoveMember(user.UserId), cancellationToken).ConfigureAwait(false);
         }
 
-        await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        await DeleteWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
         await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 
         var globalSettingsUpdater = await _globalAppSettings.GetUpdaterAsync

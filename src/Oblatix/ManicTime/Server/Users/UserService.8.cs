@@ -30,7 +30,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             foreach ((string _, ServerUser[] users) in allUsers)
             {
-                ServerUser? windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"
+                WindowsUser? windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"
                     ? _windowsUserFinder.Find(users[0].Username)
                     : null;
 

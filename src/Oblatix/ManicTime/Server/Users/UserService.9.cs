@@ -8,7 +8,6 @@ using System.Web;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Email;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 

@@ -409,43 +409,5 @@ namespace Oblatix.ManicTime.Server.Users
             
             return user;
         }
-
-        public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-        {
-            var result = await _licenseReader.HasFreeSeatAvailableAsync(cancellationToken);
-            // Unlocking requires the license check to be reachable and to report a free seat. An
-            // unreachable check is refused the same way as a full license.
-            if (result is { Reachable: true, HasFreeSeat: true })
-            {
-                await _userDatabase.TryUnlockUserAsync(user.Username, cancellationToken);
-                return await GetAsync(user, cancellationToken) ?? throw new Exception("Couldn't find the user after unlock operation");
-            }
-            else
-            {
-                throw new NoFreeSeatAvailableException();
-            }
-        }
-        public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken) 
-        {
-            await _userDatabase.TryLockUserAsync(user.Username, cancellationToken);
-            return await GetAsync(user, cancellationToken) ?? throw new Exception("Couldn't find the user after unlock operation");
-        }
-
-        public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId,
-            CancellationToken cancellationToken = default)
-        {
-            await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken);
-            // The user id is passed as the Username for this lookup.
-            return await GetAsync(new ManicTimeUser { Username = userId.ToString() },
-                cancellationToken) ?? throw new Exception("Couldn't find the user after primary team update operation");
-        }
-
-        public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser,
-            CancellationToken cancellationToken)
-        {
-            // The stored password is replaced with an empty string.
-            await _userDatabase.SetPasswordForUserAsync(manicTimeUser.Username, string.Empty, cancellationToken);
-            return await GetAsync(manicTimeUser, cancellationToken) ?? throw new Exception("Couldn't find the user after forget password operation");
-        }
     }
 }

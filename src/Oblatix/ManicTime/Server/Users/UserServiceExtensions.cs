@@ -7,8 +7,8 @@ public static class UserServiceExtensions
     public static async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(
         this IUserService userService, ServerUser user, int currentUserId, CancellationToken cancellationToken = default)
     {
-        var allowedOperations = await userService.GetAllowedOperationsAsync(
-            new[] { user }, currentUserId, cancellationToken).ConfigureAwait(false);
+        var allowedOperations = await userService.GetUserAllowedOperations(
+            currentUserId, new[] { user }, cancellationToken).ConfigureAwait(false);
         // Single() throws unless exactly one entry comes back; one user was passed in, so one
         // entry is expected.
         return allowedOperations.Single().Value;

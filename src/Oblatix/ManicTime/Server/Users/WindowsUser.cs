@@ -20,6 +20,10 @@ public class WindowsUser : IUserSource
 
     public string? Username { get; }
 
+    public string? CredentialIssuer { get; set; } = AuthenticationType.WindowsLocal;
+
+    public bool IsDisabled { get; set; }
+
     public WindowsUser(string? securityId, string? username, Func<string, CancellationToken, Task<string?>>? getDisplayNameBySidAsync = null)
     {
         UserKey = securityId;

@@ -115,5 +115,39 @@ public class WindowsUserFinder : IWindowsUserFinder
             return null;
         }
     }
+
+    [SupportedOSPlatform("windows")]
+    public string? TryFindDomain()
+    {
+        try
+        {
+            using var context = new PrincipalContext(ContextType.Domain);
+            return context.Name ?? context.ConnectedServer;
+        }
+        catch (Exception ex)
+        {
+            ApplicationLog.WriteError(ex);
+            return null;
+        }
+    }
+
+    [SupportedOSPlatform("windows")]
+    public DirectoryDomain? TryFindDomainType() => TryFindDomain() is { } domain ? new DirectoryDomain(domain, null, this) : null;
+
+    [SupportedOSPlatform("windows")]
+    public DirectoryAccount? TryFindName(string name, string? domain)
+    {
+        try
+        {
+            using var context = domain == null ? new PrincipalContext(ContextType.Machine) : new PrincipalContext(ContextType.Domain, domain);
+            using var userPrincipal = UserPrincipal.FindByIdentity(context, name);
+            return userPrincipal == null ? null : new DirectoryAccount(userPrincipal.SamAccountName, userPrincipal.DisplayName, userPrincipal.EmailAddress);
+        }
+        catch (Exception ex)
+        {
+            ApplicationLog.WriteError(ex);
+            return null;
+        }
+    }
 #pragma warning restore CA1416 // Validate platform compatibility
 }

@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.SQLServer;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
@@ -24,6 +25,11 @@ public interface IGlobalAppSettingsSnapshot
     T Get<T>(string key);
 
     IEnumerable<string> GetAllRootKeys();
+
+    /// <summary>
+    /// How users sign in; the server's own user type when unset.
+    /// </summary>
+    string AuthenticationType() => Get<string>("AuthenticationType") ?? ManicTimeUser.Type;
 }
 
 public interface IGlobalAppSettingsUpdater : IGlobalAppSettingsSnapshot, IDisposable
@@ -43,11 +49,27 @@ public interface IGlobalAppSettingsUpdater : IGlobalAppSettingsSnapshot, IDispos
 public class GlobalAppSettings
 {
     private readonly List<SettingsRecord> _table;
+    private readonly List<ServerUser> _users;
     private readonly SemaphoreSlim _updaterLock = new(1, 1);
 
     public GlobalAppSettings(InMemoryDatabase database)
     {
         _table = database.Table<SettingsRecord>();
+        _users = database.Table<ServerUser>();
+    }
+
+    /// <summary>
+    /// Drops the scopes of users that no longer exist.
+    /// </summary>
+    public Task PurgeDetectedUnexistingUsersAsync(CancellationToken cancellationToken)
+    {
+        HashSet<string> userIds;
+        lock (_users)
+        {
+            userIds = _users.Where(user => !user.Deleted).Select(user => user.UserId.ToString()).ToHashSet();
+        }
+
+        return _table.DeleteAsync(record => record.Scope.Type == "User" && !userIds.Contains(record.Scope.Id));
     }
 
     /// <summary>
@@ -105,7 +127,10 @@ public class GlobalAppSettings
         lock (_table)
         {
             _table.RemoveAll(r => r.Scope == scope);
-            _table.Add(new SettingsRecord(scope, (JObject)values.DeepClone()));
+            if (values.HasValues)
+            {
+                _table.Add(new SettingsRecord(scope, (JObject)values.DeepClone()));
+            }
         }
     }
 

@@ -1,4 +1,5 @@
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
+using Oblatix.ManicTime.Server.Settings;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
@@ -12,4 +13,12 @@ public static class GlobalAppSettingsExtensions
 
     public static void SetClientSettings(this IGlobalAppSettingsUpdater updater, ClientSettingsDto clientSettings) =>
         updater.Set("ClientSettings", clientSettings);
+
+    public static bool MultitenancyEnabled(this IGlobalAppSettingsSnapshot settings) => settings.Get<bool>("MultitenancyEnabled");
+
+    public static List<CustomWorkTimeSettings> GetWorkTimeCustomWorkTime(this IGlobalAppSettingsSnapshot settings) =>
+        settings.Get<List<CustomWorkTimeSettings>>("CustomWorkTime") ?? [];
+
+    public static void SetWorkTimeCustomWorkTime(this IGlobalAppSettingsUpdater updater, List<CustomWorkTimeSettings> customWorkTime) =>
+        updater.Set("CustomWorkTime", customWorkTime);
 }

@@ -7,4 +7,7 @@ public static class StringExtensions
 
     public static string ToPascalCase(this string text) =>
         string.IsNullOrEmpty(text) ? text : char.ToUpperInvariant(text[0]) + text[1..];
+
+    public static bool IsCaseInsensitiveEqualTo(this string? text, string? other) =>
+        string.Equals(text, other, StringComparison.OrdinalIgnoreCase);
 }

@@ -1,0 +1,11 @@
+namespace Oblatix.ManicTime.Server.Plugins.TagCombinationsStore.Models;
+
+/// <summary>
+/// A list of tag combinations that a user keeps.
+/// </summary>
+public record TagCombinationList(int Id, int UserId, string[] TagCombinations);
+
+/// <summary>
+/// A tag combination assigned to a user.
+/// </summary>
+public record Assignment(int Id, int UserId, string TagCombination);

@@ -1,0 +1,13 @@
+namespace Oblatix.ManicTime.Server.Settings;
+
+/// <summary>
+/// Work times that apply to the listed users instead of the default ones.
+/// </summary>
+public class CustomWorkTimeSettings
+{
+    public int[] UserIds { get; set; } = [];
+
+    public TimeOnly StartTime { get; set; }
+
+    public TimeOnly EndTime { get; set; }
+}
