@@ -36,4 +36,20 @@ internal static class LicenseHelper
             EnsureValid(entry);
         }
     }
+
+    /// <summary>
+    /// Throws when the deployment content is required and missing.
+    /// </summary>
+    public static void Validate(DeploymentFileDto content, bool required)
+    {
+        if (required && content == null)
+        {
+            throw new InvalidOperationException("No client setup file is stored.");
+        }
+    }
+
+    /// <summary>
+    /// Checks the content built for storing as Validate does for required content.
+    /// </summary>
+    public static void Prepare(DeploymentFileDto content) => Validate(content, true);
 }

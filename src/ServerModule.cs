@@ -2,6 +2,8 @@ using Autofac;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.DayView;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveDatabase;
@@ -16,6 +18,7 @@ using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
@@ -24,8 +27,8 @@ using Oblatix.ManicTime.SQLServer;
 using Oblatix.ManicTime.SQLServer.Users;
 
 /// <summary>
-/// The program's own services beside licensing and settings: the database, the stores over it and the
-/// users.
+/// The program's own services beside licensing and settings: the database, the stores over it, the
+/// users and the UI requests.
 /// </summary>
 internal class ServerModule : Module
 {
@@ -64,6 +67,12 @@ internal class ServerModule : Module
         builder.RegisterType<TeamMembersChecker>().InstancePerLifetimeScope();
         builder.RegisterType<VisibleUsersChecker>().InstancePerLifetimeScope();
         builder.RegisterType<ErrorHelper>().InstancePerLifetimeScope();
+
+        builder.RegisterType<RequestTypeCache>().SingleInstance();
+        builder.RegisterType<Mediator>().InstancePerLifetimeScope();
+        builder.RegisterAssemblyTypes(ThisAssembly).AsClosedTypesOf(typeof(IRequestHandler<,>)).InstancePerLifetimeScope();
+        builder.RegisterType<TagEditorService>().InstancePerLifetimeScope();
+        builder.RegisterType<TagEditingUserHelper>().InstancePerLifetimeScope();
 
         builder.RegisterBuildCallback(scope =>
         {

@@ -121,7 +121,7 @@ public class UserServiceTests
 
         Assert.True((await Service.RemoveUserAsync(user, default)).IsDisabled);
         Assert.True(_container.GetUser(user.UserId).IsDisabled);
-        Assert.Null(await Service.RemoveUserAsync(new ServerUser { UserType = "ManicTime", UserKey = "nobody" }, default));
+        Assert.Null(await Service.RemoveUserAsync(new ServerUser { UserType = ManicTimeUser.Type, UserKey = "nobody" }, default));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using Oblatix.ManicTime.SQLServer;
 
 namespace Oblatix.ManicTime.Server.Timelines;
@@ -34,4 +35,14 @@ public class TimelineService(InMemoryDatabase database) : ITimelineService
 
     public Task RemoveAllDeletedUserTimelinesAsync(CancellationToken cancellationToken) =>
         _timelines.DeleteOfMissingUsersAsync(database, timeline => timeline.OwnerId);
+
+    public Task AddChangeAsync(string timelineKey, Change change, CancellationToken cancellationToken)
+    {
+        lock (_timelines)
+        {
+            _timelines.Single(timeline => timeline.TimelineKey == timelineKey).Changes.Add(change);
+        }
+
+        return Task.CompletedTask;
+    }
 }

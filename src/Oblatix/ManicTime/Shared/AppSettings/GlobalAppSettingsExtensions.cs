@@ -21,4 +21,10 @@ public static class GlobalAppSettingsExtensions
 
     public static void SetWorkTimeCustomWorkTime(this IGlobalAppSettingsUpdater updater, List<CustomWorkTimeSettings> customWorkTime) =>
         updater.Set("CustomWorkTime", customWorkTime);
+
+    public static DeploymentFileDto? GetDeploymentContent(this IGlobalAppSettingsSnapshot settings) =>
+        settings.Get<DeploymentFileDto>("DeploymentContent");
+
+    public static void SetDeploymentContent(this IGlobalAppSettingsUpdater updater, DeploymentFileDto content) =>
+        updater.Set("DeploymentContent", content);
 }

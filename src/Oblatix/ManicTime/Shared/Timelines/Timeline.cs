@@ -40,4 +40,9 @@ public interface ITimelineService
     Task RemoveLastUpdateOfUserTimelinesAsync(int userId);
 
     Task RemoveAllDeletedUserTimelinesAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Appends a change to the timeline's history.
+    /// </summary>
+    Task AddChangeAsync(string timelineKey, Change change, CancellationToken cancellationToken);
 }
