@@ -63,7 +63,7 @@ internal class ServerModule : Module
             builder.RegisterType<DirectoryUserFinder>().As<IWindowsUserFinder>().SingleInstance();
         }
 
-        builder.RegisterType<UserService>().AsSelf().As<IUserService>().InstancePerLifetimeScope();
+        builder.RegisterType<UserService>().AsSelf().As<IUserService>().SingleInstance();
         builder.RegisterType<TeamMembersChecker>().InstancePerLifetimeScope();
         builder.RegisterType<VisibleUsersChecker>().InstancePerLifetimeScope();
         builder.RegisterType<ErrorHelper>().InstancePerLifetimeScope();

@@ -12,7 +12,7 @@ public record UserIgnoreRequest(int UserId, int IgnoredUserId);
 /// <summary>
 /// The user table. Users are handed out as copies, so a caller's changes reach the table only when saved.
 /// </summary>
-public class UserDatabase(InMemoryDatabase database) : IUserDatabase
+public class UserDatabase(InMemoryDatabase database, TeamDatabase teamDatabase) : IUserDatabase
 {
     private readonly List<ServerUser> _users = database.Table<ServerUser>();
 
@@ -54,7 +54,7 @@ public class UserDatabase(InMemoryDatabase database) : IUserDatabase
 
     public async Task<ServerUser?> GetByAllowedTeamAsync(string? username, int teamId, CancellationToken cancellationToken)
     {
-        var team = await new TeamDatabase(database).GetByIdAsync(teamId, cancellationToken).ConfigureAwait(false);
+        var team = await teamDatabase.GetByIdAsync(teamId, cancellationToken).ConfigureAwait(false);
         var user = await GetByUsernameAsync(username, cancellationToken).ConfigureAwait(false);
         return user != null && team?.Members.Any(member => member.UserId == user.UserId) == true ? user : null;
     }

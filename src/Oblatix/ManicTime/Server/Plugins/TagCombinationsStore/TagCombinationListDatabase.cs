@@ -19,9 +19,19 @@ public class TagCombinationListDatabase(InMemoryDatabase database)
 /// <summary>
 /// Changes a copy of the assignments; CommitAsync writes it.
 /// </summary>
-public class AssignmentUpdater(List<Assignment> table) : IDisposable
+public class AssignmentUpdater : IDisposable
 {
-    private readonly List<Assignment> _assignments = table.SelectAsync(_ => true).Result.ToList();
+    private readonly List<Assignment> _table;
+    private readonly List<Assignment> _assignments;
+
+    public AssignmentUpdater(List<Assignment> table)
+    {
+        _table = table;
+        lock (table)
+        {
+            _assignments = table.ToList();
+        }
+    }
 
     public void DeleteAll() => _assignments.Clear();
 
@@ -29,10 +39,10 @@ public class AssignmentUpdater(List<Assignment> table) : IDisposable
 
     public Task CommitAsync(CancellationToken cancellationToken)
     {
-        lock (table)
+        lock (_table)
         {
-            table.Clear();
-            table.AddRange(_assignments);
+            _table.Clear();
+            _table.AddRange(_assignments);
         }
 
         return Task.CompletedTask;
