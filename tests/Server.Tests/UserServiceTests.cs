@@ -129,10 +129,10 @@ public class UserServiceTests
     {
         var user = _container.AddUser("ann");
         var other = _container.AddUser("bob");
-        _container.Table<Team>().Add(new Team(1, "Team", [new TeamMember(user.UserId, []), new TeamMember(other.UserId, [])]));
+        _container.Table<Team>().Add(new Team(1, [new TeamMember(user.UserId, []), new TeamMember(other.UserId, [])]));
         _container.Table<Timeline>().Add(new Timeline { TimelineKey = "t1", OwnerId = user.UserId });
-        _container.Table<ReportedLeave>().Add(new ReportedLeave(1, user.UserId, new DateOnly(2026, 1, 1)));
-        _container.Table<Assignment>().AddRange([new Assignment(1, user.UserId, "a"), new Assignment(2, other.UserId, "b")]);
+        _container.Table<ReportedLeave>().Add(new ReportedLeave(1, user.UserId));
+        _container.Table<Assignment>().AddRange([new Assignment(1, user.UserId), new Assignment(2, other.UserId)]);
         await SetAsync("CustomWorkTime", new List<CustomWorkTimeSettings> { new() { UserIds = [user.UserId] } });
         await SetAsync("Theme", "dark", new SettingsScope("User", user.UserId.ToString()));
 
@@ -152,7 +152,7 @@ public class UserServiceTests
     {
         var marked = _container.AddUser("marked", u => u.Deleted = true);
         var gone = _container.AddUser("gone");
-        _container.Table<Notification>().Add(new Notification(1, gone.UserId, "hello"));
+        _container.Table<Notification>().Add(new Notification(1, gone.UserId));
         await SetAsync("Theme", "dark", new SettingsScope("User", gone.UserId.ToString()));
 
         await Service.DeleteAsync(gone.UserId, default);

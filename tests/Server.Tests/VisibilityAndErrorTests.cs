@@ -24,7 +24,7 @@ public class VisibilityAndErrorTests
         _me = _container.AddUser("me");
         _teamMate = _container.AddUser("mate");
         _stranger = _container.AddUser("stranger");
-        _container.Table<Team>().Add(new Team(1, "Team", [new TeamMember(_me.UserId, [Operation.ViewUsers]), new TeamMember(_teamMate.UserId, [])]));
+        _container.Table<Team>().Add(new Team(1, [new TeamMember(_me.UserId, [Operation.ViewUsers]), new TeamMember(_teamMate.UserId, [])]));
     }
 
     private async Task<int[]> VisibleAsync(int[] userIds, params ServerRole[] roles)

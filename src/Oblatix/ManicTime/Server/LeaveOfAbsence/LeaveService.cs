@@ -2,7 +2,7 @@ using Oblatix.ManicTime.SQLServer;
 
 namespace Oblatix.ManicTime.Server.LeaveOfAbsence;
 
-public record ReportedLeave(int Id, int UserId, DateOnly Date);
+public record ReportedLeave(int Id, int UserId);
 
 /// <summary>
 /// The leaves that users report.

@@ -2,7 +2,7 @@ using Oblatix.ManicTime.SQLServer;
 
 namespace Oblatix.ManicTime.Server.Notifications;
 
-public record Notification(int Id, int UserId, string Text);
+public record Notification(int Id, int UserId);
 
 public class NotificationService(InMemoryDatabase database)
 {

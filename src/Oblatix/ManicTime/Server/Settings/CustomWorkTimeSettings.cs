@@ -6,8 +6,4 @@ namespace Oblatix.ManicTime.Server.Settings;
 public class CustomWorkTimeSettings
 {
     public int[] UserIds { get; set; } = [];
-
-    public TimeOnly StartTime { get; set; }
-
-    public TimeOnly EndTime { get; set; }
 }

@@ -2,7 +2,4 @@ using Oblatix.ManicTime.Shared.Responses;
 
 namespace Oblatix.ManicTime.Shared.Exceptions;
 
-public class ValidationException(ValidationResponse response) : Exception(response.Error)
-{
-    public ValidationResponse Response { get; } = response;
-}
+public class ValidationException(ValidationResponse response) : Exception(response.Error);

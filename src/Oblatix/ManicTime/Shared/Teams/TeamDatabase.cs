@@ -8,7 +8,7 @@ namespace Oblatix.ManicTime.Shared.Teams;
 /// </summary>
 public record TeamMember(int UserId, Operation[] Operations);
 
-public record Team(int Id, string Name, TeamMember[] Members)
+public record Team(int Id, TeamMember[] Members)
 {
     public Team RemoveMember(int userId) => this with { Members = Members.Where(m => m.UserId != userId).ToArray() };
 }

@@ -2,7 +2,7 @@ using Oblatix.ManicTime.SQLServer;
 
 namespace Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 
-public record LeaveType(int Id, string Name);
+public record LeaveType(int Id);
 
 public class LeaveTypeDatabase(InMemoryDatabase database)
 {

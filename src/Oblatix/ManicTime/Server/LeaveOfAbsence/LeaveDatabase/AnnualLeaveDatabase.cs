@@ -2,7 +2,7 @@ using Oblatix.ManicTime.SQLServer;
 
 namespace Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveDatabase;
 
-public record AnnualLeave(int Id, int UserId, int Year, decimal Days);
+public record AnnualLeave(int Id, int UserId);
 
 public class AnnualLeaveDatabase(InMemoryDatabase database)
 {

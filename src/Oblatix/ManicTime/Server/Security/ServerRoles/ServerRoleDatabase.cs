@@ -16,8 +16,6 @@ public class ServerRole
 {
     public int ServerRoleId { get; set; }
 
-    public string Name { get; set; } = "";
-
     public Operation[] Operations { get; set; } = [];
 
     public int[] TeamIds { get; set; } = [];
