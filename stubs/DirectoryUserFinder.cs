@@ -33,12 +33,13 @@ public class DirectoryUserFinder(InMemoryDatabase database) : IWindowsUserFinder
 
     public string? TryFindDomain() => FindAccount(a => a.AccountName.Contains('\\'))?.AccountName.Split('\\')[0];
 
-    public DirectoryDomain? TryFindDomainType() => TryFindDomain() is { } domain ? new DirectoryDomain(domain, null, this) : null;
+    public DirectoryDomain? TryFindDomainType() => TryFindDomain() is { } domain ? new DirectoryDomain(domain, this) : null;
 
     public DirectoryAccount? TryFindName(string name, string? domain)
     {
+        var accountName = name.Contains('\\') ? name : domain + "\\" + name;
         var account = FindAccount(a =>
-            a.AccountName.Equals(domain + "\\" + name, StringComparison.OrdinalIgnoreCase) ||
+            a.AccountName.Equals(accountName, StringComparison.OrdinalIgnoreCase) ||
             string.Equals(a.DisplayName, name, StringComparison.OrdinalIgnoreCase));
         return account == null ? null : new DirectoryAccount(account.AccountName.Split('\\')[^1], account.DisplayName, account.Mail);
     }

@@ -36,6 +36,7 @@ public class UserServiceTests
 
         var stored = _container.GetUser(user.UserId);
         Assert.Equal(("Ann@example.com", "Ann", "Ann@example.com"), (stored.Username, stored.Name, stored.Mail));
+        Assert.Equal(("ManicTime", "ann@example.com"), (stored.UserType, stored.UserKey));
         Assert.Equal([(int)BuildInServerRole.Administrator], stored.RoleIds);
         Assert.Single(_container.Table<Oblatix.ManicTime.Server.Screenshots.ScreenshotUserTimestamp>());
     }
@@ -257,11 +258,10 @@ public class UserServiceTests
         var windows = _container.AddUser("old", u => (u.UserType, u.UserKey) = ("Windows", "S-1-5-21-1"));
         await SetAsync("AuthenticationType", "Windows");
 
-        // The older version writes the domain's own name and mail, as its comment says.
         await Service.UpdateNamesFromActiveDirectoryAsync([local, windows], default);
         await Service.UpdateNameFromActiveDirectory(windows, default);
 
-        Assert.Equal("CORP", _container.GetUser(local.UserId).Name);
+        Assert.Equal(("John Doe", "jdoe@corp.example"), (_container.GetUser(local.UserId).Name, _container.GetUser(local.UserId).Mail));
         Assert.Equal(("CORP\\jdoe", "John Doe"), (_container.GetUser(windows.UserId).Username, _container.GetUser(windows.UserId).Name));
     }
 }

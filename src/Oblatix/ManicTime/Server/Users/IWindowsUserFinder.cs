@@ -8,7 +8,7 @@ public readonly record struct DirectoryAccount(string? Username, string? Name, s
 /// <summary>
 /// The domain that accounts are looked up in.
 /// </summary>
-public readonly record struct DirectoryDomain(string Name, string? Mail, IWindowsUserFinder Finder)
+public readonly record struct DirectoryDomain(string Name, IWindowsUserFinder Finder)
 {
     /// <summary>
     /// The domain's account of that user name; an empty account when there is none.

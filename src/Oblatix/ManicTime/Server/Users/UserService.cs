@@ -132,11 +132,10 @@ namespace Oblatix.ManicTime.Server.Users
                     continue;
                 // Only Windows-local users with a non-empty directory name are updated. A null
                 // result from TryFindDomainType skips every user.
-                if (string.IsNullOrEmpty(win?.TryFindName(user.Username).Name))
+                var account = win?.TryFindName(user.Username);
+                if (string.IsNullOrEmpty(account?.Name))
                     continue;
-                // win.Value here is the domain result, not the value returned by TryFindName on
-                // the line above.
-                await _userDatabase.TryUpdateNameAndEmail(user.UserId, win.Value.Name, win.Value.Mail,
+                await _userDatabase.TryUpdateNameAndEmail(user.UserId, account.Value.Name, account.Value.Mail,
                     cancellationToken);
             }
         }
@@ -388,6 +387,8 @@ namespace Oblatix.ManicTime.Server.Users
                 Settings = new UserSettings(),
                 CredentialIssuer = manicTimeUser.CredentialIssuer,
                 IssuerDetail = manicTimeUser.IssuerDetail,
+                UserType = manicTimeUser.UserType,
+                UserKey = manicTimeUser.UserKey,
             };
             
             var newUserResult = await _userDatabase.AddOrUpdateAsync(serverUser, cancellationToken);

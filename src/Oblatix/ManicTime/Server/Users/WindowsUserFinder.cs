@@ -132,7 +132,7 @@ public class WindowsUserFinder : IWindowsUserFinder
     }
 
     [SupportedOSPlatform("windows")]
-    public DirectoryDomain? TryFindDomainType() => TryFindDomain() is { } domain ? new DirectoryDomain(domain, null, this) : null;
+    public DirectoryDomain? TryFindDomainType() => TryFindDomain() is { } domain ? new DirectoryDomain(domain, this) : null;
 
     [SupportedOSPlatform("windows")]
     public DirectoryAccount? TryFindName(string name, string? domain)
