@@ -45,6 +45,7 @@ public class WebHostTests : IDisposable
     {
         Assert.Equal(HttpStatusCode.Unauthorized, (await Client().GetAsync("ui-api/setup")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await Client("ann@example.com").GetAsync("ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Client("ann@example.com").GetAsync("ui-api/setup/checkUser?clientUsername=bob@example.com")).StatusCode);
         Assert.Contains("\"url\":\"http://127.0.0.1:5000\"", await Client("admin@example.com").GetStringAsync("ui-api/setup"));
     }
 

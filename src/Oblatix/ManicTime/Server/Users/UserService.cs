@@ -164,9 +164,11 @@ namespace Oblatix.ManicTime.Server.Users
                 if (isAlreadyTaken)
                 {
                     // When the suffixed name already exists, the replacement comes from a
-                    // directory lookup. Its Username may be null.
+                    // directory lookup. When that finds no name, the user keeps theirs.
                     var suffixedUsername =
                         _windowsUserFinder.TryFindName(newConvention + " " + user.Name, domain)?.Username;
+                    if (string.IsNullOrEmpty(suffixedUsername))
+                        continue;
                     _logger.LogInformation("[DUP] Renaming user {Username} to {NewConvention}", user.Username,
                         suffixedUsername);
 

@@ -64,7 +64,7 @@ public class WindowsUserFinder : IWindowsUserFinder
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 ApplicationLog.WriteError(ex);
             }

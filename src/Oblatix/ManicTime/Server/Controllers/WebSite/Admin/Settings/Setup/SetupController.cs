@@ -62,6 +62,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
             bool updateClientPassword,
             CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
             try
             {
                 if (string.IsNullOrEmpty(clientUsername))
