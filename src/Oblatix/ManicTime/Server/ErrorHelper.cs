@@ -26,11 +26,11 @@ namespace Oblatix.ManicTime.Server
     {
       // A null result means the timeline could not be resolved, so the message falls back to the
       // raw key.
-      Tuple<string, string, string, string> timelineParams = await this.CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+      Tuple<string, string, string, string> timelineParams = await this.GetTimelineParamsAsync(timelineKey, cancellationToken).ConfigureAwait(false);
       return timelineParams == null ? $"Error on timeline {timelineKey}. {ex}" : $"Error on timeline {timelineParams.Item1}, {timelineParams.Item2}, {timelineParams.Item3}, {timelineParams.Item4}. {ex}";
     }
 
-    private async Task<Tuple<string, string, string, string>> CreateTimelineAsync(
+    private async Task<Tuple<string, string, string, string>> GetTimelineParamsAsync(
       string timelineKey,
       CancellationToken cancellationToken)
     {

@@ -58,10 +58,10 @@ public class UiRequestAuthenticationMiddleware
 
             var policy = await policyProvider.GetDefaultPolicyAsync();
 
-            var policyEvalulator = context.RequestServices.GetRequiredService<IPolicyEvaluator>();
+            var policyEvaluator = context.RequestServices.GetRequiredService<IPolicyEvaluator>();
 
             // Runs the default policy's authentication for this request.
-            var authenticateResult = await policyEvalulator.AuthenticateAsync(policy, context);
+            var authenticateResult = await policyEvaluator.AuthenticateAsync(policy, context);
         }
     }
 }

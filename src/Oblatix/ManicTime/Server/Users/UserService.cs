@@ -218,12 +218,12 @@ namespace Oblatix.ManicTime.Server.Users
 
             if (userOption != null)
             {
-                // The name is rewritten when it differs ignoring case, or when Compare.IsCases
+                // The name is rewritten when it differs ignoring case, or when Compare.DiffersOnlyInCase
                 // reports a case-only difference. That lets a change in capitalisation alone still
                 // reach the database.
-                var cases = Compare.IsCases(userOption.Name, userSource.Name);
+                var differsOnlyInCase = Compare.DiffersOnlyInCase(userOption.Name, userSource.Name);
                 if (!string.IsNullOrWhiteSpace(userSource.Name) &&
-                    (!userOption.Name.IsCaseInsensitiveEqualTo(userSource.Name) || cases))
+                    (!userOption.Name.IsCaseInsensitiveEqualTo(userSource.Name) || differsOnlyInCase))
                 {
                     _logger.LogInformation("Updated name of user {UserId} {Username} from {Before} to {After}", userOption.UserId, userSource.Username, userOption.Name, userSource.Name);
                     await _userDatabase.UpdateNameAsync(userOption.UserId, userSource.Name!, cancellationToken);

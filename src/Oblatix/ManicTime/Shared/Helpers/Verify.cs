@@ -18,6 +18,6 @@ public static class Compare
     /// <summary>
     /// True when the two texts differ only in case.
     /// </summary>
-    public static bool IsCases(string? first, string? second) =>
+    public static bool DiffersOnlyInCase(string? first, string? second) =>
         first != second && string.Equals(first, second, StringComparison.OrdinalIgnoreCase);
 }

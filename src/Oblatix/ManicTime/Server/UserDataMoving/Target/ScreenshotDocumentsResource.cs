@@ -6,10 +6,10 @@ namespace Oblatix.ManicTime.Server.UserDataMoving.Target;
 /// </summary>
 public class ScreenshotDocumentsResource
 {
-	public static ScreenshotDocumentsResource Create(string? OpenIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence) =>
+	public static ScreenshotDocumentsResource Create(string? openIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence) =>
 		new()
 		{
-			OpenIdConnectUserId = OpenIdConnectUserId,
+			OpenIdConnectUserId = openIdConnectUserId,
 			EnvironmentId = environmentId,
 			ScreenshotTime = screenshotTime,
 			Sequence = sequence
