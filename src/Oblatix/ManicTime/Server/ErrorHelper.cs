@@ -38,13 +38,13 @@ namespace Oblatix.ManicTime.Server
       {
         Timeline timeline = await this._timelineService.GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
         if (timeline == null)
-          return (Tuple<string, string, string, string>) null;
+          return null;
         // SingleOrDefault throws if more than one user comes back for the owner id; the catch
         // below turns that into a null result.
         ServerUser user = (await this._userDatabase.GetUsersAsync(cancellationToken, new int[1]
         {
           timeline.OwnerId
-        }).ConfigureAwait(false)).SingleOrDefault<ServerUser>();
+        }).ConfigureAwait(false)).SingleOrDefault();
         // Fields are key, owner display name, device display name and schema type name; a missing
         // owner gives an empty name rather than a null result.
         return Tuple.Create<string, string, string, string>(timelineKey, user == null ? "" : user.DisplayName, timeline.GetDeviceDisplayName(), timeline.Schema.Type.Name);
@@ -52,7 +52,7 @@ namespace Oblatix.ManicTime.Server
       catch (Exception ex)
       {
         ApplicationLog.WriteError(ex);
-        return (Tuple<string, string, string, string>) null;
+        return null;
       }
     }
   }

@@ -70,7 +70,7 @@ public static class LegacyEntityTextDataHelper
         if (!TextDataRootPrefixBySchemaName.ContainsKey(schemaName))
             return null;
 
-        IEnumerable<KeyValuePair<string, object>> values = (IEnumerable<KeyValuePair<string, object>>)other
+        IEnumerable<KeyValuePair<string, object>> values = other
             ?? Enumerable.Empty<KeyValuePair<string, object>>();
 
         if (relatedActivityId.HasValue)

@@ -61,7 +61,7 @@ public class UiRequestAuthenticationMiddleware
             var policyEvaluator = context.RequestServices.GetRequiredService<IPolicyEvaluator>();
 
             // Runs the default policy's authentication for this request.
-            var authenticateResult = await policyEvaluator.AuthenticateAsync(policy, context);
+            await policyEvaluator.AuthenticateAsync(policy, context);
         }
     }
 }

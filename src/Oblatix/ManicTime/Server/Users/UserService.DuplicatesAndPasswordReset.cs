@@ -14,8 +14,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        #region Class definition
-
         public async Task RenameDuplicateUsernames(CancellationToken cancellationToken = default)
         {
             using var _ = Profiler.Task("UserService.RenameDuplicateUsernames");
@@ -25,7 +23,7 @@ namespace Oblatix.ManicTime.Server.Users
                 .GroupBy(user => user.Username, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
                     group => group.Key,
-                    group => group.Select(_ => _).ToArray())
+                    group => group.ToArray())
                 .Where(group => group.Value.Length > 1);
 
             foreach ((string _, ServerUser[] users) in allUsers)
@@ -48,7 +46,7 @@ namespace Oblatix.ManicTime.Server.Users
 
                     ApplicationLog.WriteInfo($"User with id {user.UserId} renamed from {user.Username} to {renamedUser}.");
 
-                    counter = ++counter;
+                    counter++;
                 }
             }
         }
@@ -80,12 +78,10 @@ namespace Oblatix.ManicTime.Server.Users
             string? encryptedToken = TripleDesCipher.EncryptText(manicTimeUser.Token);
             string? encryptedCookieSecret = TripleDesCipher.EncryptText(manicTimeUser.CookieSecret);
 
-            ServerUser? changedServerUser = await _userDatabase.SaveAsync(
+            return await _userDatabase.SaveAsync(
                     serverUser.ResetPassword(hashedPassword, encryptedToken, encryptedCookieSecret),
                     cancellationToken)
                 .ConfigureAwait(false);
-
-            return changedServerUser;
         }
 
         public async Task<ServerUser?> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken = default)
@@ -112,12 +108,10 @@ namespace Oblatix.ManicTime.Server.Users
             string? encryptedToken = TripleDesCipher.EncryptText(manicTimeUser.Token);
             string? encryptedCookieSecret = TripleDesCipher.EncryptText(manicTimeUser.CookieSecret);
 
-            ServerUser? changedUser = await _userDatabase.SaveAsync(
+            return await _userDatabase.SaveAsync(
                     serverUser.ResetPasswordHard(hashedPassword, encryptedToken, encryptedCookieSecret),
                     cancellationToken)
                 .ConfigureAwait(false);
-
-            return changedUser;
         }
 
         private static bool SecretsEqual(string? expected, string? actual)
@@ -129,7 +123,5 @@ namespace Oblatix.ManicTime.Server.Users
 
             return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(expected), Encoding.UTF8.GetBytes(actual));
         }
-
-        #endregion
     }
 }

@@ -52,14 +52,12 @@ public partial class UserService : IUserService
 
         var isUserCountBelowLicenseLimit = await AllowCreatingNewUsers(cancellationToken).ConfigureAwait(false);
 
-        var isAllowed = new UsersAllowedOperationsBuilder(
+        return new UsersAllowedOperationsBuilder(
             new UserAllowedOperationsBuilder(
                 authenticationType,
                 currentUserId,
                 isUserCountBelowLicenseLimit)
         ).GetAllowedOperations(user).Contains(serverUserOperation);
-
-        return isAllowed;
     }
 
     public async Task<ServerUser?> RemoveUserAsync(ServerUser serverUser, CancellationToken cancellationToken)
@@ -75,7 +73,6 @@ public partial class UserService : IUserService
         }
 
         var deactivatedUser = user.Deactivate();
-        var updatedUser = await _userDatabase.SaveAsync(deactivatedUser, cancellationToken).ConfigureAwait(false);
-        return updatedUser;
+        return await _userDatabase.SaveAsync(deactivatedUser, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -313,10 +313,9 @@ namespace Oblatix.ManicTime.Server.Users
             var result = Verify.IsUserNameValid(userSource.Username);
             if (!result.IsValid)
                 throw new ValidationException(result);
-            var userOption = await _userDatabase.GetByUsernameAsync(userSource.Username, cancellationToken);
-            if (userOption == null)
+            var persistedUser = await _userDatabase.GetByUsernameAsync(userSource.Username, cancellationToken);
+            if (persistedUser == null)
                 return null;
-            var persistedUser = userOption;
 
             var serverUserRoles = await _serverRoleDatabase.GetByIdsAsync(persistedUser.RoleIds, cancellationToken);
             var userSettings = await _userDatabase.GetUserSettingsAsync(persistedUser.UserId, cancellationToken);

@@ -12,7 +12,7 @@ namespace Oblatix.ManicTime.Shared.ConsoleWriting
     public void Write(
       ConsoleWriterEntryType entryType,
       string entry,
-      Shared.ConsoleWriting.ConsoleLineEnding lineEnding)
+      ConsoleLineEnding lineEnding)
     {
       // The lock keeps partial writes from different threads out of each other's buffered line.
       lock (this._syncRoot)
@@ -26,18 +26,18 @@ namespace Oblatix.ManicTime.Shared.ConsoleWriting
         {
           // A line ending flushes everything buffered since the last flush as one JSON object,
           // e.g. "ab" then "c" gives {"type":"StdOut","entry":"abc"}.
-          case Shared.ConsoleWriting.ConsoleLineEnding.Yes:
-            Console.WriteLine(JsonConvert.SerializeObject((object) new
+          case ConsoleLineEnding.Yes:
+            Console.WriteLine(JsonConvert.SerializeObject(new
             {
               type = entryType.ToString(),
               entry = this._continueOutputBuffer.ToString()
             }));
             this._continueOutputBuffer.Clear();
             break;
-          case Shared.ConsoleWriting.ConsoleLineEnding.No:
+          case ConsoleLineEnding.No:
             break;
           default:
-            throw new ArgumentOutOfRangeException(nameof (lineEnding), (object) lineEnding, (string) null);
+            throw new ArgumentOutOfRangeException(nameof (lineEnding), lineEnding, null);
         }
       }
     }
